@@ -8,6 +8,20 @@ using System.Text;
 
 namespace fw_update_ui
 {
+    public enum FirmwareUpdateStatus
+    {
+        DiskNotSupported,
+        NoCompatibleImagesFound,
+        CompatibleImagesFound,
+        DiskInRomMode,
+    }
+
+    public enum FormFactor
+    {
+        TypeA,
+        TypeB,
+    }
+
     /// <summary>
     /// Snapshot of one disk, copied by value. index is the native position it was read from and the
     /// value DoUpdate expects.
