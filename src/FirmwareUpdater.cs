@@ -122,7 +122,7 @@ namespace fw_update_ui
                 return true;
             }
 
-            bool ret = true;
+            bool ret = ExtractLibrary();
             IsInitialized = ret;
             return ret;
         }
