@@ -40,6 +40,7 @@ namespace fw_update_ui
             {
                 MessageBox.Show("Failed to initialize the firmware udpater!");
                 Application.Current.Shutdown();
+                return;
             }
             // Subscriptions are set up before the monitor starts so that disk changes reported
             // from the start reach the window.

@@ -89,7 +89,11 @@ namespace fw_update_ui
 
         private void Window_Closed(object sender, EventArgs e)
         {
-            FirmwareUpdater.Instance.UnsubscribeFromDiskCountChangedEvent();
+            // Nothing was subscribed when startup stopped at a failed Init.
+            if (diskCountChanged != null)
+            {
+                FirmwareUpdater.Instance.UnsubscribeFromDiskCountChangedEvent();
+            }
         }
     }
 }
